@@ -270,6 +270,9 @@ namespace SOLLATRA.Toolkit.Controls
             ReadOnly = true,
             SelectionMode = DataGridViewSelectionMode.FullRowSelect,
             MultiSelect = false,
+            // Mono keeps a new-row placeholder even in a read-only grid, and sizing a column to
+            // its cells then fails while the placeholder lacks the new column's cell.
+            AllowUserToAddRows = false,
             AutoGenerateColumns = false
         };
 
