@@ -27,7 +27,7 @@ namespace SOLLATRA.Toolkit.Controls
         private CancellationTokenSource? _cts;
 
         [Browsable(false)]
-        [DesignerSerializationVisibility(System.ComponentModel.DesignerSerializationVisibility.Hidden)]
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public Func<string, CancellationToken, Task<IList<object>>>? SearchAsync { get; set; }
 
         [Category("Lookup"), Description("Nome da propriedade usada como Código (ex.: Id)")]
