@@ -323,8 +323,7 @@ namespace SOLLATRA.Toolkit.Controls
         {
             _items = items;
             BuildColumns(items);
-            var dt = ToDataTable(items);
-            _grid.DataSource = dt;
+            _grid.DataSource = ToDataTable(items);
         }
 
         private void BuildColumns(IList<object> items)
